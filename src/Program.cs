@@ -102,7 +102,7 @@ namespace RecreateShortcuts
         /// </summary>
         private static void FixDesktop()
         {
-            var root = new DirectoryInfo(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles));
+            var root = new DirectoryInfo(Environment.ExpandEnvironmentVariables("%ProgramFiles%"));
 
             root = new DirectoryInfo(root.FullName + @"\AkzoNobel\JaltaVan CR Color Manager\shared");
 
@@ -159,7 +159,7 @@ namespace RecreateShortcuts
         /// </summary>
         private static void FixStartMenu()
         {
-            var root = new DirectoryInfo(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles));
+            var root = new DirectoryInfo(Environment.ExpandEnvironmentVariables("%ProgramFiles%"));
 
             root = new DirectoryInfo(root.FullName + @"\AkzoNobel\JaltaVan CR Color Manager\shared");
 
@@ -216,7 +216,7 @@ namespace RecreateShortcuts
         /// </summary>
         private static void FixSupportURL()
         {            
-            var root = new DirectoryInfo(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles));
+            var root = new DirectoryInfo(Environment.ExpandEnvironmentVariables("%ProgramFiles%"));
 
             root = new DirectoryInfo(root.FullName + @"\AkzoNobel\JaltaVan CR Color Manager");
 
@@ -292,7 +292,7 @@ namespace RecreateShortcuts
                 Console.WriteLine("Shortcut recreation utility for Color Manager");
                 Console.WriteLine("");
 
-                var root = new DirectoryInfo(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles));
+                var root = new DirectoryInfo(Environment.ExpandEnvironmentVariables("%ProgramFiles%"));
 
                 root = new DirectoryInfo(root.FullName + @"\AkzoNobel\JaltaVan CR Color Manager");
 
