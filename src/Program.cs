@@ -73,11 +73,11 @@ namespace RecreateShortcuts
             // and "C:\A\B" compare alike.
             var linkdirectoryfullname = linktargetdirecasde.Parent == null
                 ? linktargetdirecasde.FullName
-                : linktargetdirecasde.Parent.FullName + "\\" + linktargetdirecasde.Name;
+                : linktargetdirecasde.Parent.FullName + Path.DirectorySeparatorChar + linktargetdirecasde.Name;
 
             var desireddirectoryfullname = directoryds.Parent == null
                 ? directoryds.FullName
-                : directoryds.Parent.FullName + "\\" + directoryds.Name;
+                : directoryds.Parent.FullName + Path.DirectorySeparatorChar + directoryds.Name;
 
             // Each pass halves runs of backslashes; the loop repeats until none are doubled, e.g.
             // "C:\\\\A" becomes "C:\\A" and then "C:\A".
