@@ -61,11 +61,64 @@ shows() { grep -qF -- "$1" <<< "$screen"; }
 # has FILE NAME=VALUE: the link holds that setting, separators read as /
 has() { [ -f "$1" ] && tr '\\' / < "$1" | grep -qxF -- "$2"; }
 files() { find "$dir" -name '*.lnk' | sort; }
+# launched FILE ARGUMENTS ICON: a Launcher link as the program makes it
+launched() {
+    has "$1" "TargetPath=$install/shared/Launcher.exe" && has "$1" "WorkingDirectory=$install/shared" &&
+        has "$1" "IconLocation=$install/$3, 0" && has "$1" "Arguments=$2"
+}
+portal() {
+    has "$1" "TargetPath=$install/SupportPortal.url" && has "$1" "WorkingDirectory=$install" &&
+        has "$1" "IconLocation=$install/AkzoNobelSupport.ico" && has "$1" "Arguments="
+}
+# before A B: the screen shows line A before line B
+before() { awk -v a="$1" -v b="$2" 'index($0, a) && !x { x = NR } index($0, b) && !y { y = NR } END { exit !(x && y && x < y) }' <<< "$screen"; }
+
+layout url launcher menu; run y x
+check "Y: the Start-menu subfolder holds the portal link and the five Launcher entries" \
+    '[ "$(ls "$menu" | wc -l)" -eq 6 ] && portal "$menu/Customer Service Portal.lnk" &&
+     launched "$menu/Manage Database.lnk" manage App.ico && launched "$menu/EcoMix.lnk" ecomix EcoMix.ico &&
+     launched "$menu/Configuration.lnk" configure App.ico && launched "$menu/Color Manager.lnk" pc App.ico &&
+     launched "$menu/Check for Updates.lnk" sync App.ico'
+check "Y: the desktop holds the portal link and the two Launcher links" \
+    '[ "$(ls "$desktop" | wc -l)" -eq 3 ] && portal "$desktop/Customer Service Portal.lnk" &&
+     launched "$desktop/EcoMix.lnk" ecomix EcoMix.ico && launched "$desktop/Color Manager.lnk" pc App.ico'
+check "Y: the screen ends with the done message and the exit prompt" \
+    '[[ $screen == *"Shortcuts were recreated...."*"Press any key to exit"* ]]'
+
+layout url launcher menu
+link "$menu/Docs.lnk" "$install/docs"
+link "$desktop/Old.lnk" "$dir/pf/akzonobel/JALTAVAN CR COLOR MANAGER/Shared/"
+link "$desktop/Other.lnk" "$dir/elsewhere"
+link "$menu/Plain.lnk"
+run y x
+check "existing links: the portal step deletes links below the install folder, shared ones too" \
+    '[ ! -e "$menu/Docs.lnk" ] && [ ! -e "$desktop/Old.lnk" ] && [ -e "$desktop/EcoMix.lnk" ] &&
+     before "Deleting $desktop/Old.lnk" "Creating $desktop\\Customer Service Portal.lnk"'
+check "existing links: one starting elsewhere and one with no working directory stay" \
+    '[ -e "$desktop/Other.lnk" ] && [ -e "$menu/Plain.lnk" ]'
+
+layout menu
+link "$desktop/Home.lnk" "$install"
+run y x
+check "no SupportPortal.url nor Launcher.exe: no links made, one in the install folder stays" \
+    '[ "$(files)" = "$desktop/Home.lnk" ] && shows "Shortcuts were recreated...."'
+
+layout launcher; run y x
+check "no Start-menu subfolder: the desktop links are made, no error" \
+    'launched "$desktop/EcoMix.lnk" ecomix EcoMix.ico && ! shows "**Errors Occurred**" &&
+     shows "Shortcuts were recreated...."'
 
 layout; rm -r "$dir/pf"; run x
 check "no install folder: error shown, no prompt, nothing created" \
     'shows "**Errors Occurred**" && shows "Cannot find color manager programs folder!!" &&
      ! shows "Press '"'Y'"'" && [ -z "$(files)" ]'
+
+layout url launcher menu
+link "$desktop/Old.lnk" "$install/shared"
+cp "$desktop/Old.lnk" "$dir/old"
+run n
+check "a key other than Y: nothing changes and no exit prompt" \
+    '[ "$(files)" = "$desktop/Old.lnk" ] && cmp -s "$desktop/Old.lnk" "$dir/old" && ! shows "Press any key to exit"'
 
 echo "$passed passed, $failed failed"
 [ "$failed" -eq 0 ]
