@@ -2,6 +2,7 @@
 # Builds the program, then runs RecreateShortcuts.exe under Mono in a terminal for each case,
 # against a fresh folder layout, typing keys when the screen asks for them.
 set -u
+trap "" PIPE
 cd "$(dirname "$0")/.."
 dotnet build src -nologo -v q || exit 1
 exe=$PWD/src/bin/Debug/net48/RecreateShortcuts.exe
