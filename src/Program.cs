@@ -87,10 +87,10 @@ namespace RecreateShortcuts
             while (desireddirectoryfullname.IndexOf(@"\\") >= 0)
                 desireddirectoryfullname = desireddirectoryfullname.Replace(@"\\", @"\");
 
-            // This is a case-insensitive prefix match, so a working directory anywhere below the
-            // desired one also counts. With desired "C:\P\App", the link directory
-            // "c:\p\app\shared" matches.
-            if (linkdirectoryfullname.ToLower().IndexOf(desireddirectoryfullname.ToLower()) == 0)
+            // This is a case-insensitive prefix match up to a separator, so a working directory
+            // anywhere below the desired one also counts. With desired "C:\P\App", the link
+            // directory "c:\p\app\shared" matches and "C:\P\AppOld" does not.
+            if ((linkdirectoryfullname.ToLower() + Path.DirectorySeparatorChar).IndexOf(desireddirectoryfullname.ToLower() + Path.DirectorySeparatorChar) == 0)
                 return true;
 
             return false;
@@ -211,8 +211,8 @@ namespace RecreateShortcuts
         }
 
         /// <summary>
-        /// Deletes and recreates the portal link in the Start menu folder first and then on the
-        /// desktop. Everything is skipped when SupportPortal.url is absent.
+        /// Deletes and recreates the portal link in the Start menu folder, when it exists, first and
+        /// then on the desktop. Everything is skipped when SupportPortal.url is absent.
         /// </summary>
         private static void FixSupportURL()
         {            
@@ -227,32 +227,39 @@ namespace RecreateShortcuts
 
             var menu = new DirectoryInfo(Program.GetCommonStartMenuFolder() + @"\Color Manager");
                         
-            // Every link whose working directory is the install folder or any folder under it is
-            // removed here, including the Launcher links that point into "shared".
-            foreach (FileInfo menushortcut in menu.GetFiles("*.lnk"))
+            string shortcutname;
+            WshShell shell;
+            IWshShortcut shortcut;
+
+            if (menu.Exists)
             {
-                if (IsShortcutWorkingDirectory(menushortcut.FullName, support.DirectoryName))
+                // Every link whose working directory is the install folder or any folder under it is
+                // removed here, including the Launcher links that point into "shared".
+                foreach (FileInfo menushortcut in menu.GetFiles("*.lnk"))
                 {
-                    Console.ForegroundColor = ConsoleColor.Yellow;
-                    Console.WriteLine(string.Format("Deleting {0}", menushortcut.FullName));
-                    menushortcut.Delete();
+                    if (IsShortcutWorkingDirectory(menushortcut.FullName, support.DirectoryName))
+                    {
+                        Console.ForegroundColor = ConsoleColor.Yellow;
+                        Console.WriteLine(string.Format("Deleting {0}", menushortcut.FullName));
+                        menushortcut.Delete();
+                    }
                 }
+
+                shortcutname = string.Format(@"{0}\{1}.lnk", menu.FullName, "Customer Service Portal");
+                Console.ForegroundColor = ConsoleColor.Green;
+                Console.WriteLine(string.Format("Creating {0}", shortcutname));
+
+                shell = new WshShell();
+                shortcut = (IWshShortcut)shell.CreateShortcut(shortcutname);
+                // The link targets the .url file itself, so the shell opens it with the handler
+                // registered for Internet shortcuts. Arguments stay empty.
+                shortcut.TargetPath = support.FullName;
+                shortcut.WorkingDirectory = support.DirectoryName;
+                shortcut.IconLocation = support.DirectoryName + @"\AkzoNobelSupport.ico";
+                shortcut.WindowStyle = 1;
+                shortcut.Arguments = "";
+                shortcut.Save();
             }
-
-            string shortcutname = string.Format(@"{0}\{1}.lnk", menu.FullName, "Customer Service Portal");
-            Console.ForegroundColor = ConsoleColor.Green;
-            Console.WriteLine(string.Format("Creating {0}", shortcutname));
-
-            var shell = new WshShell();
-            var shortcut = (IWshShortcut)shell.CreateShortcut(shortcutname);
-            // The link targets the .url file itself, so the shell opens it with the handler
-            // registered for Internet shortcuts. Arguments stay empty.
-            shortcut.TargetPath = support.FullName;
-            shortcut.WorkingDirectory = support.DirectoryName;
-            shortcut.IconLocation = support.DirectoryName + @"\AkzoNobelSupport.ico";
-            shortcut.WindowStyle = 1;
-            shortcut.Arguments = "";
-            shortcut.Save();
 
             var desktop = new DirectoryInfo(Program.GetCommonDesktopFolder());
 

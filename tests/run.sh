@@ -104,9 +104,10 @@ run y x
 check "no SupportPortal.url nor Launcher.exe: no links made, one in the install folder stays" \
     '[ "$(files)" = "$desktop/Home.lnk" ] && shows "Shortcuts were recreated...."'
 
-layout launcher; run y x
-check "no Start-menu subfolder: the desktop links are made, no error" \
-    'launched "$desktop/EcoMix.lnk" ecomix EcoMix.ico && ! shows "**Errors Occurred**" &&
+layout url launcher; run y x
+check "no Start-menu subfolder: the desktop portal and Launcher links are made, no error" \
+    'portal "$desktop/Customer Service Portal.lnk" && launched "$desktop/EcoMix.lnk" ecomix EcoMix.ico &&
+     ! shows "**Errors Occurred**" &&
      shows "Shortcuts were recreated...."'
 
 layout; rm -r "$dir/pf"; run x
