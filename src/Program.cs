@@ -66,18 +66,18 @@ namespace RecreateShortcuts
 
         private static bool IsTargetSame(string linktargetdirectory, string directory)
         {
-            var linktargetdirecasde = new DirectoryInfo(linktargetdirectory);
-            var directoryds = new DirectoryInfo(directory);
+            var linkdirectory = new DirectoryInfo(linktargetdirectory);
+            var desireddirectory = new DirectoryInfo(directory);
 
             // Rebuilding the path from Parent and Name drops a trailing separator, so "C:\A\B\"
             // and "C:\A\B" compare alike.
-            var linkdirectoryfullname = linktargetdirecasde.Parent == null
-                ? linktargetdirecasde.FullName
-                : linktargetdirecasde.Parent.FullName + Path.DirectorySeparatorChar + linktargetdirecasde.Name;
+            var linkdirectoryfullname = linkdirectory.Parent == null
+                ? linkdirectory.FullName
+                : linkdirectory.Parent.FullName + Path.DirectorySeparatorChar + linkdirectory.Name;
 
-            var desireddirectoryfullname = directoryds.Parent == null
-                ? directoryds.FullName
-                : directoryds.Parent.FullName + Path.DirectorySeparatorChar + directoryds.Name;
+            var desireddirectoryfullname = desireddirectory.Parent == null
+                ? desireddirectory.FullName
+                : desireddirectory.Parent.FullName + Path.DirectorySeparatorChar + desireddirectory.Name;
 
             // Each pass halves runs of backslashes; the loop repeats until none are doubled, e.g.
             // "C:\\\\A" becomes "C:\\A" and then "C:\A".
