@@ -129,7 +129,7 @@ namespace RecreateShortcuts
             // These four arrays are parallel: index ni selects the name, target, argument and icon
             // of one shortcut, so all of them must keep the same length and order.
             var names = new[] { "EcoMix", "Color Manager" };
-            var names2 = new[] { filename, filename };
+            var targets = new[] { filename, filename };
             var arguments = new[] { "ecomix", "pc" };
             // The icons sit one level above "shared", in the install folder. The ", 0" suffix
             // selects the first icon in the file.
@@ -143,7 +143,7 @@ namespace RecreateShortcuts
 
                 var shell = new WshShell();
                 var shortcut = (IWshShortcut)shell.CreateShortcut(shortcutname);
-                shortcut.TargetPath = names2[ni];
+                shortcut.TargetPath = targets[ni];
                 shortcut.WorkingDirectory = root.FullName;
                 shortcut.IconLocation = icons[ni];
                 // A WindowStyle of 1 opens the target in a normal window.
@@ -189,7 +189,7 @@ namespace RecreateShortcuts
             // The same parallel-array rule applies: entry ni of each array describes one menu
             // item.
             var names = new[] { "Manage Database", "EcoMix", "Configuration", "Color Manager", "Check for Updates" };
-            var names2 = new[] { filename, filename, filename, filename, filename };
+            var targets = new[] { filename, filename, filename, filename, filename };
             var arguments = new[] { "manage", "ecomix", "configure", "pc", "sync" };
             var icons = new[] { root.Parent.FullName + @"\App.ico, 0", root.Parent.FullName + @"\EcoMix.ico, 0", root.Parent.FullName + @"\App.ico, 0", root.Parent.FullName + @"\App.ico, 0", root.Parent.FullName + @"\App.ico, 0" };
 
@@ -201,7 +201,7 @@ namespace RecreateShortcuts
 
                 var shell = new WshShell();
                 var shortcut = (IWshShortcut)shell.CreateShortcut(shortcutname);
-                shortcut.TargetPath = names2[ni];
+                shortcut.TargetPath = targets[ni];
                 shortcut.WorkingDirectory = root.FullName;
                 shortcut.IconLocation = icons[ni];
                 shortcut.WindowStyle = 1;
